@@ -1,0 +1,12 @@
+namespace Mars.quariVia.Ps.Camera
+{
+    public enum CameraError
+    {
+        None,
+        FatalError,
+        IncorrectMode,
+        NotEnoughDiskSpace,
+        OldPSModule,
+        LowBatteryLevel
+    };
+}

@@ -1,0 +1,9 @@
+namespace Mars.quariVia.Ps.Camera.Sys
+{
+    internal enum PtpActionType
+    {
+        SENDDATA,
+        GETDATA,
+        NODATA
+    }
+}
