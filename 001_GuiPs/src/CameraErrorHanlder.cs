@@ -23,20 +23,20 @@ namespace Gui.Ps {
             NeedsReconnect = false;
 
             switch (error) {
-                case CameraError.General:
+                case CameraError.FatalError:
                     messaging.Error(Resources.Camera_FatalError);
                     break;
-                case CameraError.WrongMode:
+                case CameraError.IncorrectMode:
                     NeedsReconnect = messaging.ErrorDialog(AppInfo.IsCapture && isManualExpositionSupported() ? Resources.Camera_IncorrectCameraModeExt : Resources.Camera_IncorrectCameraMode);
                     break;
-                case CameraError.DiskSpace:
+                case CameraError.NotEnoughDiskSpace:
                     Message = Resources.Status_NoFreeDiskSpace;
                     NeedsReconnect = messaging.ErrorDialog(Resources.NoFreeDiskSpace);
                     break;
-                case CameraError.Required:
+                case CameraError.OldPSModule:
                     messaging.Error(Resources.Camera_ErrorOldPSModule);
                     break;
-                case CameraError.LowBattery:
+                case CameraError.LowBatteryLevel:
                     messaging.Error(Resources.Camera_ErrorLowBatteryLevel);
                     break;
             }
