@@ -106,12 +106,13 @@ public class Jobs : IMessagingService, IDisposable {
 		Start();
 		Key(p.MainForm, Keys.F3);
 		var iso = p.MainForm.OwnedForms.Single().Controls.Find("ISOSpeed", true).Single();
+		var rows = iso.Parent;
 		iso.Text = "800";
 		iso.GetType().GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(iso, new[] { new KeyEventArgs(Keys.Enter) });
 		Assert.Equal("800", Get("ISOSpeed"));
-		Key(iso.FindForm(), Keys.F5);
-		Assert.False(iso.Parent.Enabled);
-		Until(() => iso.Parent.Enabled);
+		Key(rows.FindForm(), Keys.F5);
+		Assert.False(rows.Enabled);
+		Until(() => rows.Enabled);
 	}
 
 	[Fact]
@@ -124,12 +125,11 @@ public class Jobs : IMessagingService, IDisposable {
 	[Fact]
 	public void ProfileSwitchSendsThatProfilesParameters() {
 		Start();
-		var first = Guid.NewGuid().ToString();
 		Settings.Default.CPISOSpeed = "100";
-		PSModuleAppSettings.Profile = first;
-		PSModuleAppSettings.Profile = Guid.NewGuid().ToString();
+		PSModuleAppSettings.Profile = "a";
+		PSModuleAppSettings.Profile = "b";
 		Settings.Default.CPISOSpeed = "200";
-		PSModuleAppSettings.Profile = first;
+		PSModuleAppSettings.Profile = "a";
 		Assert.Equal("100", Get("ISOSpeed"));
 	}
 

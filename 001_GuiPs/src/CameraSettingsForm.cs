@@ -13,12 +13,13 @@ internal interface ICameraSettingsForm {
 }
 
 internal class CameraSettingsForm : Form, ICameraSettingsForm {
-	private readonly TableLayoutPanel rows = new() { Dock = DockStyle.Fill, ColumnCount = 2 };
+	private readonly TableLayoutPanel rows = new() { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true };
 	private AbstractCamera camera;
 
 	public CameraSettingsForm() {
 		this.Text = "Camera settings";
 		this.StartPosition = FormStartPosition.Manual;
+		this.Height = 480;
 		this.Controls.Add(this.rows);
 	}
 

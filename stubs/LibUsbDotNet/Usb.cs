@@ -7,7 +7,7 @@ namespace LibUsbDotNet {
 	public class UsbDevice {
 		private const string Defaults = "ISOSpeed=Auto\nFocusingZone=Center\nExpComp=0\nFlashComp=0\nZoom=0\nMeteringType=Evaluative\nResolution=L\nImageQuality=Fine\nWhiteBalance=Auto\nFlashMode=Off\nAv=F3.4\nTv=1/60\nRedEyeComp=Off\nRedEyeLamp=Off\nModel=Canon PowerShot SX130 IS\nFirmware=1.0.1\nModule=1.2\nBatteryLevel=Full\nMaxZoom=12\nMode=Record\nFreeShots=100\nAeAf=0";
 		private static readonly string[] Properties = Defaults.Split('\n').Take(19).Select(l => l.Split('=')[0]).ToArray();
-		private readonly string folder;
+		private readonly string folder, file;
 		private readonly Queue<byte[]> output = new();
 		private readonly Queue<byte[]> events = new();
 		private Dictionary<string, string> state;
@@ -15,7 +15,7 @@ namespace LibUsbDotNet {
 
 		internal UsbDevice(UsbRegistry registry) {
 			this.UsbRegistryInfo = registry;
-			this.folder = registry.Folder;
+			this.file = Path.Combine(this.folder = registry.Folder, "camera.txt");
 			this.Load();
 		}
 
@@ -98,8 +98,7 @@ namespace LibUsbDotNet {
 		private static byte[] Event(ushort code, long parameter) => BitConverter.GetBytes(code).Concat(BitConverter.GetBytes((uint)parameter)).ToArray();
 
 		private void Load() {
-			var file = Path.Combine(this.folder, "camera.txt");
-			var current = File.Exists(file) ? File.ReadAllText(file) : "";
+			var current = File.Exists(this.file) ? File.ReadAllText(this.file) : "";
 			if (current == this.text) return;
 			var next = (Defaults + "\n" + current).Split('\n').Select(l => l.Trim().Split(new[] { '=' }, 2)).Where(l => l.Length == 2)
 				.GroupBy(l => l[0]).ToDictionary(g => g.Key, g => g.Last()[1]);
@@ -109,7 +108,7 @@ namespace LibUsbDotNet {
 			this.Save();
 		}
 
-		private void Save() => File.WriteAllText(Path.Combine(this.folder, "camera.txt"), this.text = string.Concat(this.state.Select(s => s.Key + "=" + s.Value + "\n")));
+		private void Save() => File.WriteAllText(this.file, this.text = string.Concat(this.state.Select(s => s.Key + "=" + s.Value + "\n")));
 
 		private Bitmap Draw(int width, int height) {
 		var bitmap = new Bitmap(width, height);
@@ -120,7 +119,6 @@ namespace LibUsbDotNet {
 			var size = 60 + 120f * int.Parse(this.state["Zoom"]) / int.Parse(this.state["MaxZoom"]);
 			var t = Environment.TickCount / 2000.0;
 			g.FillEllipse(new SolidBrush(Color.FromArgb(225, 172, 140)), 160 + 64 * (float)Math.Sin(t) - size / 2, 80 + 24 * (float)Math.Cos(t) - size / 2, size, size * 1.2f);
-			g.DrawString(string.Join(" ", this.state.Values.Take(14)), SystemFonts.DefaultFont, Brushes.Black, 0, 200);
 		}
 		return bitmap;
 	}

@@ -49,6 +49,8 @@ public class PsCamera : AbstractCamera
 		{
 			Send(PtpSession.SetDevicePropValue, Encoding.ASCII.GetBytes(value.ToString()), (uint)(PropertyBase + id));
 			ParametersData.Values[id] = value.ToString();
+			if (cameraChangeNotificationEnabled)
+				ParametersData.OnPropertyChangedByCamera();
 		}
 	}
 

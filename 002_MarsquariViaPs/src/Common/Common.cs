@@ -37,7 +37,7 @@ namespace Mars.Common.Logging
 	{
 		public static void Info(string message) => Console.Error.WriteLine(message);
 		public static void InfoFormat(string format, params object[] args) => Info(string.Format(format, args));
-		public static void ErrorFormat(string format, params object[] args) => Info("Error: " + string.Format(format, args));
+		public static void ErrorFormat(string format, params object[] args) => InfoFormat(format, args);
 	}
 }
 

@@ -101,6 +101,8 @@ public abstract class MainFormPresenterBase : IQuariViaCommandsHandler
 		{
 			controller.Stop();
 			Settings.Default.Save();
+			foreach (var owned in form.OwnedForms)
+				owned.Dispose();
 		};
 		UpdateInterface();
 		form.Show();

@@ -29,8 +29,7 @@ namespace Mars.quariVia.Core.UI
 		public MainForm()
 		{
 			Text = AppInfo.ProductName;
-			ClientSize = new Size(480, 420);
-			MainPanel.Controls.Add(Preview);
+				MainPanel.Controls.Add(Preview);
 			Controls.AddRange(new Control[] { MainPanel, MainMenuStrip = new MenuStrip(), new StatusStrip { Items = { Status, BatteryLevelStatus } } });
 		}
 
