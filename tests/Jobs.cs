@@ -42,6 +42,9 @@ public class Jobs : IMessagingService, IDisposable {
 		control.PreProcessMessage(ref message);
 	}
 
+	static void Raise(Control control, string method, EventArgs args) =>
+		control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { args });
+
 	void Start() {
 		p = Program.Create();
 		C.CameraErrorHandler = new CameraErrorHanlder(this);
@@ -108,7 +111,7 @@ public class Jobs : IMessagingService, IDisposable {
 		var iso = p.MainForm.OwnedForms.Single().Controls.Find("ISOSpeed", true).Single();
 		var rows = iso.Parent;
 		iso.Text = "800";
-		iso.GetType().GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(iso, new[] { new KeyEventArgs(Keys.Enter) });
+		Raise(iso, "OnKeyDown", new KeyEventArgs(Keys.Enter));
 		Assert.Equal("800", Get("ISOSpeed"));
 		Key(rows.FindForm(), Keys.F5);
 		Assert.False(rows.Enabled);
@@ -140,6 +143,7 @@ public class Jobs : IMessagingService, IDisposable {
 		Set("Zoom", "3");
 		Until(() => bar.Maximum == 12 && bar.Value == 3);
 		bar.Value = 7;
+		Raise(bar, "OnScroll", EventArgs.Empty);
 		Assert.Equal("7", Get("Zoom"));
 	}
 

@@ -19,7 +19,6 @@ internal class CameraSettingsForm : Form, ICameraSettingsForm {
 	public CameraSettingsForm() {
 		this.Text = "Camera settings";
 		this.StartPosition = FormStartPosition.Manual;
-		this.Height = 480;
 		this.Controls.Add(this.rows);
 	}
 

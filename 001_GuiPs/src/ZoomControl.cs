@@ -9,7 +9,7 @@ internal class ZoomControl : UserControl {
 	public ZoomControl(ApplicationController applicationController) {
 		this.Height = 45;
 		this.Controls.Add(this.trackBar);
-		this.trackBar.ValueChanged += (s, e) => {
+		this.trackBar.Scroll += (s, e) => {
 			if (applicationController.IsCameraConnected) applicationController.Zoom = this.trackBar.Value;
 		};
 		applicationController.CameraPropertyChanged.ObserveOn(new ControlScheduler(this)).Subscribe(_ => {

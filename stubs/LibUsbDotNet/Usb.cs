@@ -89,7 +89,7 @@ namespace LibUsbDotNet {
 			} else if (code == 0x9003) {
 				this.state["AeAf"] = (int.Parse(this.state["AeAf"]) + 1).ToString();
 			}
-			this.Save();
+			if (code == 0x1016 || code == 0x9003) this.Save();
 			return 0x2001;
 		}
 
