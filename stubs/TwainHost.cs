@@ -1,4 +1,4 @@
-// Stand-in for the TWAIN application: saves each image it receives as a PNG in PS_TWAIN_DIR.
+// Stand-in for the TWAIN application: saves each image it gets as a PNG in PS_TWAIN_DIR.
 namespace Gui.Ps;
 using System.Drawing.Imaging;
 

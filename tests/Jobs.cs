@@ -115,7 +115,7 @@ public class Jobs : IMessagingService, IDisposable {
 		Assert.Equal("800", Get("ISOSpeed"));
 		Key(rows.FindForm(), Keys.F5);
 		Assert.False(rows.Enabled);
-		Until(() => rows.Enabled);
+		Until(() => rows.Enabled && iso.IsDisposed);
 	}
 
 	[Fact]

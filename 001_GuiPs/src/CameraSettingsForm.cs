@@ -43,7 +43,7 @@ internal class CameraSettingsForm : Form, ICameraSettingsForm {
 	}
 
 	private void Fill() {
-		this.rows.Controls.Clear();
+		while (this.rows.Controls.Count > 0) this.rows.Controls[0].Dispose();
 		this.AddRow("Profile", PSModuleAppSettings.Profile, text => {
 			PSModuleAppSettings.Profile = text;
 			this.Fill();

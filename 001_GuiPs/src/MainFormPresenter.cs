@@ -27,7 +27,7 @@ namespace Gui.Ps {
 
         protected override void Shown() {
             var appController = (ApplicationController)this.ApplicationController;
-            appController.CameraPropertyChanged.ObserveOn(this.UIScheduler).Subscribe(_ => this.BatteryLevelInfoUpdater.Update());
+            appController.CameraPropertyChanged.ObserveOn(this.UIScheduler).Where(_ => appController.IsCameraConnected).Subscribe(_ => this.BatteryLevelInfoUpdater.Update());
         }
 
         protected override void CameraConnected(bool connected) {

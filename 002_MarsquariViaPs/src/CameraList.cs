@@ -43,7 +43,6 @@ namespace Mars.quariVia.Ps
                 DoUpdate();
             } catch (Exception ex) {
                 Log.ErrorFormat("CameraList update exception: {0}, {1}", ex.Message, ex.StackTrace);
-                throw;
             }
         }
 

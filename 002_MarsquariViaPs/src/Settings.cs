@@ -51,8 +51,5 @@ public static class PSModuleAppSettings
 		}
 	}
 
-	private static string FileOf(string profile)
-	{
-		return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "quariVia", "profiles", profile + ".txt");
-	}
+	private static string FileOf(string profile) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "quariVia", "profiles", profile + ".txt");
 }

@@ -1,4 +1,4 @@
-// Stand-in for LibUsbDotNet (not served) and the USB bus: each folder in PS_USB_BUS is a PowerShot answering PTP from its camera.txt.
+// Stand-in for LibUsbDotNet (not served) and the USB bus: each PS_USB_BUS folder is a PowerShot answering PTP from its camera.txt.
 using System.Drawing.Imaging;
 using System.Text;
 using LibUsbDotNet.Main;
@@ -141,9 +141,7 @@ namespace LibUsbDotNet.Main {
 	public class UsbRegistry {
 		internal static string Bus => Environment.GetEnvironmentVariable("PS_USB_BUS") ?? Path.Combine(Path.GetTempPath(), "ps-usb");
 
-		internal UsbRegistry(string folder) {
-			this.Folder = folder;
-		}
+		internal UsbRegistry(string folder) => this.Folder = folder;
 
 		internal string Folder { get; }
 		public readonly int Vid = 0x04A9, Pid = 0x3041;

@@ -87,7 +87,8 @@ public class PsCamera : AbstractCamera
 			while (disposed == 0 && CameraError == CameraError.None)
 			{
 				if (!frozen)
-					using (var frame = new Bitmap(Image.FromStream(new MemoryStream(ptp.Transaction(ViewFinderFrame, PtpActionType.GETDATA)))))
+					using (var image = Image.FromStream(new MemoryStream(ptp.Transaction(ViewFinderFrame, PtpActionType.GETDATA))))
+					using (var frame = new Bitmap(image))
 						CallNewFrame(this, frame, new ImageInfo());
 				for (byte[] e; (e = ptp.Transaction(CheckEvent, PtpActionType.GETDATA)).Length > 0;)
 					HandleEvent(BitConverter.ToUInt16(e, 0), BitConverter.ToUInt32(e, 2));

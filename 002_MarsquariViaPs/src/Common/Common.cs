@@ -4,10 +4,7 @@ namespace Mars.Common
 	{
 		private readonly Action action;
 
-		public Disposable(Action action)
-		{
-			this.action = action;
-		}
+		public Disposable(Action action) => this.action = action;
 
 		public void Dispose() => action();
 	}

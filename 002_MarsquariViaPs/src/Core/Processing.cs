@@ -41,7 +41,7 @@ namespace Mars.quariVia.Core.Processing
 		public Bitmap ProcessCaptured(string fileName, ApplicationMode mode)
 		{
 			using (var image = Image.FromFile(fileName))
-				return Run(new Bitmap(image), default(TImage), ProcessorMode.Final);
+				return Run(new Bitmap(image), default, ProcessorMode.Final);
 		}
 
 		private void CameraNewFrame(object sender, NewFrameEventArgs<TInfo, TImage> e) => NewResult?.Invoke(Run(e.Frame, e.ImageInfo, ProcessorMode.Preview), e.ImageInfo);

@@ -6,10 +6,7 @@ namespace Mars.quariVia.Ps.Camera.Sys;
 
 internal class PtpException : MarsException
 {
-	public PtpException(ushort code) : base(code.ToString("X4"))
-	{
-		Code = code;
-	}
+	public PtpException(ushort code) : base(code.ToString("X4")) => Code = code;
 
 	public ushort Code { get; }
 }
@@ -21,10 +18,7 @@ internal class PtpSession
 	private readonly IPTPTransport transport;
 	private uint transactionId;
 
-	public PtpSession(IPTPTransport transport)
-	{
-		this.transport = transport;
-	}
+	public PtpSession(IPTPTransport transport) => this.transport = transport;
 
 	public string GetProperty(int code) => Encoding.ASCII.GetString(Transaction(0x1015, PtpActionType.GETDATA, null, (uint)code));
 

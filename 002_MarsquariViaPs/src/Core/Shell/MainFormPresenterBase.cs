@@ -31,7 +31,7 @@ public abstract class MainFormPresenterBase : IQuariViaCommandsHandler
 		var form = MainForm;
 		var controller = ApplicationController;
 		UIScheduler = new ControlScheduler(form);
-		commands = new[] { Item("AE/&AF", Keys.None, controller.UpdateAeAf), Item("To &file", Keys.F5, CaptureToFile), Item("To &TWAIN", Keys.F4, CaptureToTwain) };
+		commands = new[] { Item("AE/&AF", 0, controller.UpdateAeAf), Item("To &file", Keys.F5, CaptureToFile), Item("To &TWAIN", Keys.F4, CaptureToTwain) };
 		var exposure = new ToolStripMenuItem("&Exposure control") { CheckOnClick = true };
 		var face = new ToolStripMenuItem("&Face tracking") { CheckOnClick = true, Checked = Settings.Default.EnableFaceTracking };
 		exposure.Click += (s, e) => controller.EnableExposureControl(exposure.Checked);
@@ -162,5 +162,5 @@ public abstract class MainFormPresenterBase : IQuariViaCommandsHandler
 			ApplicationController.ConnectCamera(info);
 	}
 
-	private static ToolStripMenuItem Item(string text, Keys keys, Action action) => new ToolStripMenuItem(text, null, (s, e) => action()) { ShortcutKeys = keys };
+	private static ToolStripMenuItem Item(string text, Keys keys, Action action) => new(text, null, (s, e) => action()) { ShortcutKeys = keys };
 }

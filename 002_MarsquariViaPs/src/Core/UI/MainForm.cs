@@ -29,7 +29,7 @@ namespace Mars.quariVia.Core.UI
 		public MainForm()
 		{
 			Text = AppInfo.ProductName;
-				MainPanel.Controls.Add(Preview);
+			MainPanel.Controls.Add(Preview);
 			Controls.AddRange(new Control[] { MainPanel, MainMenuStrip = new MenuStrip(), new StatusStrip { Items = { Status, BatteryLevelStatus } } });
 		}
 
