@@ -166,7 +166,7 @@ namespace Mars.quariVia.Ps
 		/// <summary>
 		/// Вызывается всякий раз, когда параметры камеры изменяются во время работы программы.
 		/// </summary>
-		private void PropertyChangedByCamera(object sender, System.EventArgs eventArgs)
+		private void PropertyChangedByCamera(object sender, EventArgs eventArgs)
 		{
 			Settings.Default.CPZoom = camera.ParametersData.Zoom_Gui;
 			Settings.Default.CPMeteringType = camera.ParametersData.MeteringType_Gui;
@@ -205,7 +205,7 @@ namespace Mars.quariVia.Ps
 			}
 		}
 
-		private void CameraDisposed(object sender, Mars.Common.Tools.EventArgs<CameraError> e)
+		private void CameraDisposed(object sender, EventArgs<CameraError> e)
 		{
 			UnsubscribeFromCameraEvents();
 
@@ -215,7 +215,7 @@ namespace Mars.quariVia.Ps
 			OnCameraDisconnected(CameraErrorHandler.NeedsReconnect, CameraErrorHandler.Message);
 		}
 
-        private void CameraShootButtonPressed(object sender, System.EventArgs e)
+        private void CameraShootButtonPressed(object sender, EventArgs e)
         {
 			OnImageCaptureRequested();
         }
@@ -368,7 +368,7 @@ namespace Mars.quariVia.Ps
             get { return camera.ParametersData.BatteryLevel_Gui; }
         }
 
-		private void ProfileChanged(object sender, Mars.Common.Tools.EventArgs<string> args)
+		private void ProfileChanged(object sender, EventArgs<string> args)
 		{
 			if (camera != null)
 				SendSavedParamsToCamera();
