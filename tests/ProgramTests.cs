@@ -8,14 +8,14 @@ using Mars.quariVia.Ps.Camera;
 using Xunit;
 using CoreSettings = Mars.quariVia.Core.Properties.Settings;
 
-public class Jobs : IMessagingService, IDisposable {
+public class ProgramTests : IMessagingService, IDisposable {
 	readonly string root = Path.Combine(Path.GetTempPath(), "ps-tests", Guid.NewGuid().ToString()), dir;
 	string message;
 	MainFormPresenter p;
 	ApplicationController C => (ApplicationController)p.ApplicationController;
 	Bitmap Preview => (Bitmap)p.MainForm.Preview.Image;
 
-	public Jobs() {
+	public ProgramTests() {
 		Environment.SetEnvironmentVariable("PS_USB_BUS", root);
 		Environment.SetEnvironmentVariable("PS_TWAIN_DIR", root + "-twain");
 		Directory.CreateDirectory(dir = root + "/cam");
